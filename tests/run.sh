@@ -34,11 +34,13 @@ run '{"mode":'
 check "unreadable JSON refused" '[ $code = 1 ] && grep -qE "^[A-Za-z]+: " "$tmp/stderr" && [ ! -e "$tmp/out" ]'
 
 # A font in the Fonts folder takes over its family under libgdiplus, so the file fonts come last.
-cp "$dejavu" "$HOME/.fonts/"; cp "$dejavu" "$HOME/.fonts/sample.ttf"
+cp "$dejavu" "$HOME/.fonts/"; cp "$dejavu" "$HOME/.fonts/sample.ttf"; cp "$dejavu" "$HOME/.fonts/cour.ttf"; echo bitmap > "$HOME/.fonts/coure.fon"
 fonts="$HOME/.mono/registry/CurrentUser/software/microsoft/windows nt/currentversion/fonts"; mkdir -p "$fonts"
-echo '<values><value name="Sample Font (TrueType)" type="string">sample.ttf</value></values>' > "$fonts/values.xml"
-run "$(request Original "$(job path o "$dejavu" '')" "$(job folder o DejaVuSans.ttf '')" "$(job registry o 'Sample Font' '')")"
-check "font file by full path, Fonts folder and registry" '[ $code = 0 ] && [ "$(status path) $(status folder) $(status registry)" = "ok ok ok" ]'
+echo '<values><value name="Courier 10,12,15" type="string">coure.fon</value><value name="Courier New (TrueType)" type="string">cour.ttf</value>
+  <value name="Sample Font (TrueType)" type="string">sample.ttf</value></values>' > "$fonts/values.xml"
+run "$(request Original "$(job path o "$dejavu" '')" "$(job folder o DejaVuSans.ttf '')" "$(job registry o 'Sample Font' '')" "$(job exact o cour.ttf '')")"
+check "font file by full path, Fonts folder and registry; a file in the Fonts folder beats a related registry entry" '[ $code = 0 ] &&
+  [ "$(status path) $(status folder) $(status registry) $(status exact)" = "ok ok ok ok" ]'
 
 cp "$dejavu" "$HOME/.fonts/malgun.ttf"
 run "$(request Malgun "$(job shx o txt.shx whgtxt.shx)")"
