@@ -101,9 +101,9 @@ internal sealed class EtcTextOutline
                 if(bounds.Width<=0f || bounds.Height<=0f || path.PointCount > 32768) return "(" + Quote(id) + " \"invalid-geometry\" ())";
                 var bld=new StringBuilder(); int count=0; PointF[] pts=path.PathPoints; byte[] types=path.PathTypes; bool open=false;
                 for(int i=0;i<pts.Length;i++){
-                    if((types[i] & 7)==0) { if(open) bld.Append(") "); bld.Append("("); open=true; count++; }
+                    if(((PathPointType)types[i] & PathPointType.PathTypeMask)==PathPointType.Start) { if(open) bld.Append(") "); bld.Append("("); open=true; count++; }
                     bld.Append("(").Append(Num((pts[i].X-bounds.Left)/bounds.Width)).Append(" ").Append(Num((bounds.Bottom-pts[i].Y)/bounds.Height)).Append(") ");
-                    if((types[i] & 128)!=0) { bld.Append(") "); open=false; }
+                    if(((PathPointType)types[i] & PathPointType.CloseSubpath)!=0) { bld.Append(") "); open=false; }
                 }
                 if(open) bld.Append(")");
                 return "(" + Quote(id) + " \"ok\" (" + bld + ") " + count.ToString(Inv) + ")";
