@@ -38,7 +38,7 @@ internal sealed class EtcTextOutline
         if(p==null){
             string d=Environment.GetFolderPath(Environment.SpecialFolder.Fonts), f=Path.Combine(d,Path.GetFileName(name));
             if(File.Exists(f)) p=f;
-            if(p==null) foreach(RegistryKey root in new RegistryKey[]{Registry.LocalMachine, Registry.CurrentUser}){
+            else foreach(RegistryKey root in new RegistryKey[]{Registry.LocalMachine, Registry.CurrentUser}){
                 RegistryKey key=root.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts");
                 try{
                     if(key==null) continue;
